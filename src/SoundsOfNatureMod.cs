@@ -274,9 +274,9 @@ namespace SoundsOfNature
                     };
 
                     // Climate conditions
-                    JObject conditions = sg["conditions"] as JObject;
-                    // Without a conditions object none of these fields are assigned here, so the
-                    // group keeps whatever SoundGroup itself starts them at.
+                    JObject conditions = sg["conditions"] as JObject ?? new JObject();
+                    // Without a conditions object the group reads as having an empty one, so every
+                    // bound below takes its permissive default.
                     if (conditions != null)
                     {
                         // Each absent bound is permissive: temperature -50 to 60, and rainfall and
