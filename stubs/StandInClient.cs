@@ -189,16 +189,16 @@ namespace Vintagestory.API.Client
         // ---- IClientEventAPI ----
 
         public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval)
-        {
-            timers[++lastTimerId] = new Timer { Handler = onGameTick, Due = elapsed + millisecondInterval, Interval = millisecondInterval, Repeat = true };
-            return lastTimerId;
-        }
+            => AddTimer(onGameTick, millisecondInterval, repeat: true);
 
         public void UnregisterGameTickListener(long listenerId) => timers.Remove(listenerId);
 
         public long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay)
+            => AddTimer(onDelayedCallback, millisecondDelay, repeat: false);
+
+        private long AddTimer(Action<float> handler, int milliseconds, bool repeat)
         {
-            timers[++lastTimerId] = new Timer { Handler = onDelayedCallback, Due = elapsed + millisecondDelay, Interval = millisecondDelay };
+            timers[++lastTimerId] = new Timer { Handler = handler, Due = elapsed + milliseconds, Interval = milliseconds, Repeat = repeat };
             return lastTimerId;
         }
 
@@ -290,11 +290,8 @@ namespace Vintagestory.API.Client
             public string ToText() => Text;
         }
 
-        public T GetModSystem<T>(bool withInheritance = true) where T : ModSystem
-        {
-            SyncSystems();
-            return systems.OfType<T>().FirstOrDefault();
-        }
+        // Advance and Type fill the systems from the world state before the mod runs.
+        public T GetModSystem<T>(bool withInheritance = true) where T : ModSystem => systems.OfType<T>().FirstOrDefault();
 
         public CommandArgumentParsers Parsers { get; } = new();
 

@@ -57,18 +57,15 @@ namespace SoundsOfNature.Tests
             return this;
         }
 
-        // The sounds started while the game time passes.
-        public List<StandInSound> Wait(double seconds)
-        {
-            int before = Client.Sounds.Count;
-            Client.Advance((long)(seconds * 1000));
-            return Client.Sounds.Skip(before).ToList();
-        }
+        // The sounds started while game time passes or by a forced play.
+        public List<StandInSound> Wait(double seconds) => SoundsStartedBy(() => Client.Advance((long)(seconds * 1000)));
 
-        public List<StandInSound> Play(string id)
+        public List<StandInSound> Play(string id) => SoundsStartedBy(() => Type(".son play " + id));
+
+        private List<StandInSound> SoundsStartedBy(Action action)
         {
             int before = Client.Sounds.Count;
-            Type(".son play " + id);
+            action();
             return Client.Sounds.Skip(before).ToList();
         }
 
