@@ -75,6 +75,9 @@ namespace SoundsOfNature
         // .son log: set true by the log command to print every play attempt.
         private bool logPlays;
 
+        // Set while the settings file could not be read, so no save overwrites it.
+        private bool configUnreadable;
+
         /// <summary>
         /// Compared with the length of the wind vector at the player's block, and only when the
         /// player is above ground and it is not raining.
@@ -321,12 +324,14 @@ namespace SoundsOfNature
             try
             {
                 config = capi.LoadModConfig<SoundsOfNatureConfig>(ConfigFile) ?? new();
+                configUnreadable = false;
             }
             catch (Exception ex)
             {
                 // Never overwrite a file we could not read — the next save would destroy it.
                 capi.Logger.Warning("[SoundsOfNature] Could not read {0} ({1}); using defaults. The file was left untouched.", ConfigFile, ex.Message);
                 config = new();
+                configUnreadable = true;
                 // Still applied, so every group gets its enabled, 1x volume and 1x spacing
                 // fallbacks from the empty config.
                 ApplyUserConfig();
@@ -341,9 +346,11 @@ namespace SoundsOfNature
             if (changed) SaveUserConfig();
         }
 
-        // A failed save is a warning, not a crash — the change still applies this session.
+        // A failed or skipped save is a warning, not a crash — the change still applies this session.
         private void SaveUserConfig()
         {
+            // Until a reload reads the file, changes stay in this session only.
+            if (configUnreadable) { capi.Logger.Warning("[SoundsOfNature] Not saved: {0} could not be read and is left untouched.", ConfigFile); return; }
             // StoreModConfig writes the whole config object to the same file name LoadModConfig
             // reads.
             try { capi.StoreModConfig(config, ConfigFile); }
@@ -1399,8 +1406,8 @@ namespace SoundsOfNature
             // Which groups pass every gate right now — explains silence in one line instead of source-diving.
             if (climate != null)
             {
-                // Storm groups skip the cover test, matching the tick; the underwater term passes
-                // storm groups only.
+                // Storm and proximity groups skip the cover test, matching the tick; the underwater
+                // term passes storm groups only.
                 IEnumerable<string> eligible = soundGroups
                     .Where(sg => sg.UserEnabled
                         && sg.DuringTemporalStorm == stormActive
@@ -1411,7 +1418,7 @@ namespace SoundsOfNature
                         && (sg.AllowedSeasons.Count == 0 || sg.AllowedSeasons.Contains(season))
                         && (!sg.RequiresOcean || nearOcean)
                         && (!underwater || sg.DuringTemporalStorm)
-                        && (sg.DuringTemporalStorm
+                        && (sg.DuringTemporalStorm || sg.ProximityEntities.Count > 0 || sg.ProximityParticleTypes.Count > 0
                             || ((!isUnderground || sg.PlayUnderground)
                                 && (isUnderground || !sg.PlayUnderground))))
                     .Select(sg => sg.Label);

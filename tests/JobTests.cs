@@ -164,6 +164,9 @@ namespace SoundsOfNature.Tests
             Assert.Contains("Time: night (22.0h)", status);
             Assert.Contains("Location: enclosed (×0.4) (sky 6)", status);
             Assert.Contains("Eligible: Night crickets, Creaking trees, Grasshoppers\n", status + "\n");
+            game.World.HourOfDay = 13;
+            game.World.SkyLight = 1;
+            Assert.Contains("Eligible: Cave drips, Grasshoppers, Chickens\n", game.Chat(".son status") + "\n");
         }
 
         [Fact]
@@ -295,7 +298,12 @@ namespace SoundsOfNature.Tests
             const string broken = "{ masterVolume: ";
             var unreadable = new Game(settings: broken);
             Assert.Contains(unreadable.Client.Lines, l => l.StartsWith("[Warning] [SoundsOfNature] Could not read soundsofnature.json"));
+            unreadable.Type(".son mute cicadas");
             Assert.Equal(broken, File.ReadAllText(unreadable.SettingsPath));
+            File.WriteAllText(unreadable.SettingsPath, "{ masterVolume: 0.5 }");
+            unreadable.Type(".son reload");
+            unreadable.Type(".son mute cicadas");
+            Assert.False((bool)unreadable.Settings["groups"]["cicadas"]["enabled"]);
         }
     }
 }
