@@ -3,6 +3,7 @@
 // lets game time pass, "world <file>" replaces the world state; blank and '#' lines are skipped.
 using System;
 using System.Globalization;
+using System.IO;
 using SoundsOfNature;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -28,9 +29,10 @@ while ((line = Console.ReadLine()) != null)
     if (line.Length == 0 || line.StartsWith('#')) continue;
     Console.WriteLine("> " + line);
     if (line.StartsWith('.')) client.Type(line);
-    else if (line.StartsWith("wait ")) client.Advance((long)(double.Parse(line[5..], CultureInfo.InvariantCulture) * 1000));
-    else if (line.StartsWith("world ")) client.State = WorldState.Load(line[6..].Trim());
-    else Console.WriteLine("Unknown line; use .son ..., wait <seconds> or world <file>.");
+    else if (line.StartsWith("wait ") && double.TryParse(line[5..], NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds))
+        client.Advance((long)(seconds * 1000));
+    else if (line.StartsWith("world ") && File.Exists(line[6..].Trim())) client.State = WorldState.Load(line[6..].Trim());
+    else Console.WriteLine("Unknown line; use .son ..., wait <seconds> or world <existing file>.");
 }
 
 mod.Dispose();
