@@ -280,21 +280,18 @@ namespace SoundsOfNature
                     JObject conditions = sg["conditions"] as JObject ?? new JObject();
                     // Without a conditions object the group reads as having an empty one, so every
                     // bound below takes its permissive default.
-                    if (conditions != null)
-                    {
-                        // Each absent bound is permissive: temperature -50 to 60, and rainfall and
-                        // forest density 0 to 1.
-                        sound.TempMin = conditions["temperature"]?["min"]?.Value<float>() ?? -50f;
-                        sound.TempMax = conditions["temperature"]?["max"]?.Value<float>() ?? 60f;
-                        sound.RainMin = conditions["rainfall"]?["min"]?.Value<float>() ?? 0f;
-                        sound.RainMax = conditions["rainfall"]?["max"]?.Value<float>() ?? 1f;
-                        sound.ForestMin = conditions["forestDensity"]?["min"]?.Value<float>() ?? 0f;
-                        sound.ForestMax = conditions["forestDensity"]?["max"]?.Value<float>() ?? 1f;
-                        // An empty time or season list means any slot or season passes, as the
-                        // tick gates test Count > 0 first.
-                        sound.AllowedTimes = conditions["timeOfDay"]?.ToObject<List<string>>() ?? new List<string>();
-                        sound.AllowedSeasons = conditions["seasons"]?.ToObject<List<string>>() ?? new List<string>();
-                    }
+                    // Each absent bound is permissive: temperature -50 to 60, and rainfall and
+                    // forest density 0 to 1.
+                    sound.TempMin = conditions["temperature"]?["min"]?.Value<float>() ?? -50f;
+                    sound.TempMax = conditions["temperature"]?["max"]?.Value<float>() ?? 60f;
+                    sound.RainMin = conditions["rainfall"]?["min"]?.Value<float>() ?? 0f;
+                    sound.RainMax = conditions["rainfall"]?["max"]?.Value<float>() ?? 1f;
+                    sound.ForestMin = conditions["forestDensity"]?["min"]?.Value<float>() ?? 0f;
+                    sound.ForestMax = conditions["forestDensity"]?["max"]?.Value<float>() ?? 1f;
+                    // An empty time or season list means any slot or season passes, as the
+                    // tick gates test Count > 0 first.
+                    sound.AllowedTimes = conditions["timeOfDay"]?.ToObject<List<string>>() ?? new List<string>();
+                    sound.AllowedSeasons = conditions["seasons"]?.ToObject<List<string>>() ?? new List<string>();
 
                     // Stagger FIRST plays: otherwise every group becomes eligible at once on spawn and
                     // they all cluster in the first minute. The first play can come anywhere between 0
