@@ -70,7 +70,7 @@ namespace SoundsOfNature
         /// <summary>
         /// Resolved under the game's ModConfig folder, as ShowConfig prints.
         /// </summary>
-        private const string ConfigFile = "soundsofnature.json";
+        private const string ConfigFile = SoundsOfNatureConfig.FileName;
 
         // .son log: set true by the log command to print every play attempt.
         private bool logPlays;
@@ -243,10 +243,9 @@ namespace SoundsOfNature
                     // The cast throws on a non-object entry; the catch then keeps every group
                     // added before it and drops the rest.
                     JObject sg = (JObject)group;
-                    // Absent keys fall back to: interval 10–30 s, volume 0.2 up to
-                    // EnclosedVolumeMult (0.4), pitch variance 0.05, one concurrent clip, burst 1,
-                    // weight 5, proximity range 12 and distance 15–50 blocks. Burst bounds below 1
-                    // are raised to 1.
+                    // Absent keys fall back to: interval 10–30 s, volume 0.2–0.4, pitch variance
+                    // 0.05, one concurrent clip, burst 1, weight 5, proximity range 12 and
+                    // distance 15–50 blocks. Burst bounds below 1 are raised to 1.
                     SoundGroup sound = new SoundGroup
                     {
                         Id = sg["id"]?.ToString() ?? "unknown",
@@ -255,7 +254,7 @@ namespace SoundsOfNature
                         IntervalMin = sg["intervalSeconds"]?["min"]?.Value<float>() ?? 10f,
                         IntervalMax = sg["intervalSeconds"]?["max"]?.Value<float>() ?? 30f,
                         VolumeMin = sg["volume"]?["min"]?.Value<float>() ?? 0.2f,
-                        VolumeMax = sg["volume"]?["max"]?.Value<float>() ?? EnclosedVolumeMult,
+                        VolumeMax = sg["volume"]?["max"]?.Value<float>() ?? 0.4f,
                         // Base pitch varies ±PitchVariance per play so the same clip never repeats at
                         // exactly the same pitch. 0 disables.
                         PitchVariance = sg["pitchVariance"]?.Value<float>() ?? 0.05f,
@@ -272,8 +271,8 @@ namespace SoundsOfNature
                         ProximityEntities = sg["proximityEntities"]?.ToObject<List<string>>() ?? new List<string>(),
                         ProximityParticleTypes = sg["proximityParticleTypes"]?.ToObject<List<string>>() ?? new List<string>(),
                         ProximityRange = sg["proximityRange"]?.Value<float>() ?? 12f,
-                        DistanceMin = sg["distance"]?["min"]?.Value<float>() ?? 15f,
-                        DistanceMax = sg["distance"]?["max"]?.Value<float>() ?? 50f
+                        DistanceMin = sg["distance"]?["min"]?.Value<float>() ?? SoundGroup.DefaultDistanceMin,
+                        DistanceMax = sg["distance"]?["max"]?.Value<float>() ?? SoundGroup.DefaultDistanceMax
                     };
 
                     // Climate conditions
@@ -1139,7 +1138,7 @@ namespace SoundsOfNature
             // The float parser supplies the value, and the handler checks the 0–2 range itself.
             float vol = (float)args[0];
             // Both ends are inclusive, so 0 and 2 are accepted.
-            if (vol < 0f || vol > 2f) return TextCommandResult.Error("[SoundsOfNature] Usage: .son vol <0.0 to 2.0>");
+            if (vol < SoundsOfNatureConfig.MinVolume || vol > SoundsOfNatureConfig.MaxVolume) return TextCommandResult.Error("[SoundsOfNature] Usage: .son vol <0.0 to 2.0>");
             config.MasterVolume = vol;
             SaveUserConfig();
             return TextCommandResult.Success($"[SoundsOfNature] Master volume set to {config.MasterVolume:F1}x (saved to {ConfigFile})");
@@ -1224,8 +1223,8 @@ namespace SoundsOfNature
 
             // Checked before the id is resolved, so a bad number is reported even for an unknown
             // group.
-            if (multiplier < 0f || multiplier > 2f)
-                return TextCommandResult.Error($"[SoundsOfNature] Volume multiplier must be between {0f:0.##} and {2f:0.##}. Usage: .son gvol <groupId> 0.3");
+            if (multiplier < SoundsOfNatureConfig.MinVolume || multiplier > SoundsOfNatureConfig.MaxVolume)
+                return TextCommandResult.Error($"[SoundsOfNature] Volume multiplier must be between {SoundsOfNatureConfig.MinVolume:0.##} and {SoundsOfNatureConfig.MaxVolume:0.##}. Usage: .son gvol <groupId> 0.3");
 
             if (!TryResolveGroup(id, out SoundGroup group, out TextCommandResult error)) return error;
 
@@ -1247,8 +1246,8 @@ namespace SoundsOfNature
             string id = (string)args[0];
             float multiplier = (float)args[1];
 
-            if (multiplier < 0.1f || multiplier > 20f)
-                return TextCommandResult.Error($"[SoundsOfNature] Spacing multiplier must be between {0.1f:0.##} and {20f:0.##}. Usage: .son gspace <groupId> 3");
+            if (multiplier < SoundsOfNatureConfig.MinSpacing || multiplier > SoundsOfNatureConfig.MaxSpacing)
+                return TextCommandResult.Error($"[SoundsOfNature] Spacing multiplier must be between {SoundsOfNatureConfig.MinSpacing:0.##} and {SoundsOfNatureConfig.MaxSpacing:0.##}. Usage: .son gspace <groupId> 3");
 
             if (!TryResolveGroup(id, out SoundGroup group, out TextCommandResult error)) return error;
 
@@ -1271,8 +1270,8 @@ namespace SoundsOfNature
         private TextCommandResult OnCmdGlobalSpacing(TextCommandCallingArgs args)
         {
             float multiplier = (float)args[0];
-            if (multiplier < 0.1f || multiplier > 20f)
-                return TextCommandResult.Error($"[SoundsOfNature] Spacing multiplier must be between {0.1f:0.##} and {20f:0.##}. Usage: .son space 2");
+            if (multiplier < SoundsOfNatureConfig.MinSpacing || multiplier > SoundsOfNatureConfig.MaxSpacing)
+                return TextCommandResult.Error($"[SoundsOfNature] Spacing multiplier must be between {SoundsOfNatureConfig.MinSpacing:0.##} and {SoundsOfNatureConfig.MaxSpacing:0.##}. Usage: .son space 2");
 
             config.GlobalSpacing = multiplier;
             ApplyUserConfig();
