@@ -189,7 +189,7 @@ namespace SoundsOfNature
             submergeListenerId = capi.Event.RegisterGameTickListener(OnSubmergeTick, 250);
             // Counted after LoadUserConfig has applied UserEnabled, so the number reflects the
             // saved mutes.
-            int muted = System.Linq.Enumerable.Count(soundGroups, sg => !sg.UserEnabled);
+            int muted = soundGroups.Count(sg => !sg.UserEnabled);
             capi.Logger.Notification("[SoundsOfNature] Loaded {0} sound groups ({1} muted by player config).",
                 soundGroups.Count, muted);
         }
@@ -978,10 +978,10 @@ namespace SoundsOfNature
             if (player == null) return;
 
             // Nothing else runs unless the state changed, so most calls cost one block lookup.
-            bool now = IsHeadSubmerged(player);
-            if (now == submerged) return;
+            bool headSubmerged = IsHeadSubmerged(player);
+            if (headSubmerged == submerged) return;
             // The flag is updated before the loop so UnderwaterMult below reads the new state.
-            submerged = now;
+            submerged = headSubmerged;
 
             // Re-target every live sound: storms keep 35%, wildlife fades to silence (then stops).
             foreach (LiveSound live in liveSounds)
@@ -1231,7 +1231,6 @@ namespace SoundsOfNature
             // Multiplies the group's own authored volume range rather than replacing it, so a quiet
             // group stays quieter than a loud one at the same multiplier.
             GroupSettings settings = config.GetOrAdd(group.Id, group.Label);
-            // The multiplier scales the group's authored volume range rather than replacing it.
             settings.Volume = multiplier;
             ApplyUserConfig();
             SaveUserConfig();
