@@ -277,10 +277,8 @@ namespace SoundsOfNature
 
                     // Climate conditions
                     JObject conditions = sg["conditions"] as JObject ?? new JObject();
-                    // Without a conditions object the group reads as having an empty one, so every
-                    // bound below takes its permissive default.
-                    // Each absent bound is permissive: temperature -50 to 60, and rainfall and
-                    // forest density 0 to 1.
+                    // A missing conditions object reads as an empty one. Each absent bound is
+                    // permissive: temperature -50 to 60, and rainfall and forest density 0 to 1.
                     sound.TempMin = conditions["temperature"]?["min"]?.Value<float>() ?? -50f;
                     sound.TempMax = conditions["temperature"]?["max"]?.Value<float>() ?? 60f;
                     sound.RainMin = conditions["rainfall"]?["min"]?.Value<float>() ?? 0f;
